@@ -12,7 +12,7 @@ public class ReleasePatch {
  /// Rooted paths and paths that resolve outside root are rejected. The trailing backslash keeps a
  /// sibling such as "C:\app2" from passing as a child of "C:\app".
  /// </summary>
- static string Child(string root,string rel){string r=Path.GetFullPath(Path.Combine(root,rel));if(Path.IsPathRooted(rel)||!r.StartsWith(Path.GetFullPath(root).TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase))throw new Exception("补丁路径校验失败");return r;}
+ static string Child(string root,string rel){string r=Path.GetFullPath(Path.Combine(root,rel));if(Path.IsPathRooted(rel)||!r.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new Exception("补丁路径校验失败");return r;}
  static Dictionary<string,object> Read(string p){return json.Deserialize<Dictionary<string,object>>(File.ReadAllText(p,Encoding.UTF8));}
  static bool Accepted(string value,string[] values){return Array.IndexOf(values,value)>=0;}
 static void Closed(string app){foreach(string n in new[]{"StzbAttendance","StzbWorker","StzbDesktop"})foreach(Process p in Process.GetProcessesByName(n))using(p){string f;try{f=p.MainModule.FileName;}catch{throw new Exception("请先退出奇点小助手及采集窗口，再运行补丁。");}if(f.StartsWith(app.TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase))throw new Exception("请先退出此目录的奇点小助手，不用关闭游戏。");}}
