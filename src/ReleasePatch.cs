@@ -9,7 +9,7 @@ public class ReleasePatch {
  /// </summary>
  static string Hash(string p){if(!File.Exists(p))return null;using(FileStream s=File.OpenRead(p))using(SHA256 x=SHA256.Create())return BitConverter.ToString(x.ComputeHash(s)).Replace("-","").ToLowerInvariant();}
  /// <summary>
- /// Rooted paths and paths that resolve outside root are rejected. The trailing backslash keeps a
+ /// Rooted paths and paths that resolve outside root are rejected. The trailing separator keeps a
  /// sibling such as "C:\app2" from passing as a child of "C:\app".
  /// </summary>
  static string Child(string root,string rel){string r=Path.GetFullPath(Path.Combine(root,rel));if(Path.IsPathRooted(rel)||!r.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new Exception("补丁路径校验失败");return r;}
