@@ -34,7 +34,7 @@ if(!rollback&&Directory.Exists(backup))throw new Exception("此补丁已有备�
 string locate=Child(app,"install-location.json"),record=Child(backup,"installed-record.json");
 if(File.Exists(locate)){
  string dir=Path.GetFullPath(Convert.ToString(Read(locate)["install_dir"]));
- if(!string.Equals(Path.GetDirectoryName(app),dir.TrimEnd('\\'),StringComparison.OrdinalIgnoreCase))throw new Exception("安装目录登记不匹配，请使用完整安装包。");
+ if(!string.Equals(Path.GetDirectoryName(app.TrimEnd(Path.DirectorySeparatorChar)),dir.TrimEnd('\\'),StringComparison.OrdinalIgnoreCase))throw new Exception("安装目录登记不匹配，请使用完整安装包。");
  recordPath=Child(dir,"installed.json");recordText=File.ReadAllText(recordPath,Encoding.UTF8);recordBytes=File.ReadAllBytes(recordPath);var current=json.Deserialize<Dictionary<string,object>>(recordText);
  if(!string.Equals(Path.GetFullPath(Convert.ToString(current["executable"])),Child(app,"StzbAttendance.exe"),StringComparison.OrdinalIgnoreCase)||Convert.ToString(current["build_id"])!=(rollback?m.target_build:m.base_build))throw new Exception("当前版本登记不匹配，请使用完整安装包。");
  // On install, the new record is the current one with build_id set to the target build. On
