@@ -30,7 +30,7 @@ static void Closed(string app){foreach(string n in new[]{"StzbAttendance","StzbW
  public static void Apply(string app,bool rollback,Action<string> progress){app=Path.GetFullPath(app);Closed(app);using(Stream z=Assembly.GetExecutingAssembly().GetManifestResourceStream("patch.zip"))using(ZipArchive a=new ZipArchive(z,ZipArchiveMode.Read)){Manifest m;using(StreamReader r=new StreamReader(a.GetEntry("manifest.json").Open(),Encoding.UTF8))m=json.Deserialize<Manifest>(r.ReadToEnd());string build=Convert.ToString(Read(Child(app,"_internal/build-info.json"))["build_id"]);if(build!=(rollback?m.target_build:m.base_build))throw new Exception("版本不匹配。此补丁适用于 "+m.base_build+"，其他版本请使用官网完整安装包。");
 string backup=Child(app,"patch-backups/"+m.patch_id),completeFile=Child(backup,"complete.json");if(rollback&&!File.Exists(completeFile))throw new Exception("没有完整的回退备份。");
 // Any existing backup folder blocks reinstalling, even an incomplete one.
-if(!rollback&&Directory.Exists(backup))throw new Exception("此补丁已有备份记录，请勿重复安装。");var originals=rollback?json.Deserialize<Dictionary<string,string>>(File.ReadAllText(completeFile,Encoding.UTF8)):new Dictionary<string,string>();string recordPath=null;string recordText=null;string recordBak=null;byte[] recordBytes=null;byte[] recordBackupBytes=null;
+if(!rollback&&Directory.Exists(backup))throw new Exception("此补丁已有备份记录，请勿重复安装。");var originals=rollback?json.Deserialize<Dictionary<string,string>>(File.ReadAllText(completeFile,Encoding.UTF8)):new Dictionary<string,string>();string recordPath=null;string recordText=null;string newRecord=null;byte[] recordBytes=null;byte[] newRecordBytes=null;
 string locate=Child(app,"install-location.json"),record=Child(backup,"installed-record.json");
 if(File.Exists(locate)){
  string dir=Path.GetFullPath(Convert.ToString(Read(locate)["install_dir"]));
@@ -39,7 +39,7 @@ if(File.Exists(locate)){
  if(!string.Equals(Path.GetFullPath(Convert.ToString(current["executable"])),Child(app,"StzbAttendance.exe"),StringComparison.OrdinalIgnoreCase)||Convert.ToString(current["build_id"])!=(rollback?m.target_build:m.base_build))throw new Exception("当前版本登记不匹配，请使用完整安装包。");
  // On install, the new record is the current one with build_id set to the target build. On
  // rollback, the saved record must name the base build and the same executable.
- if(rollback){recordBak=File.ReadAllText(record,Encoding.UTF8);recordBackupBytes=File.ReadAllBytes(record);var old=json.Deserialize<Dictionary<string,object>>(recordBak);if(Convert.ToString(old["build_id"])!=m.base_build||Convert.ToString(old["executable"])!=Convert.ToString(current["executable"]))throw new Exception("安装登记备份不匹配。");}else{current["build_id"]=m.target_build;recordBak=json.Serialize(current);recordBackupBytes=Encoding.UTF8.GetBytes(recordBak);} }
+ if(rollback){newRecord=File.ReadAllText(record,Encoding.UTF8);newRecordBytes=File.ReadAllBytes(record);var old=json.Deserialize<Dictionary<string,object>>(newRecord);if(Convert.ToString(old["build_id"])!=m.base_build||Convert.ToString(old["executable"])!=Convert.ToString(current["executable"]))throw new Exception("安装登记备份不匹配。");}else{current["build_id"]=m.target_build;newRecord=json.Serialize(current);newRecordBytes=Encoding.UTF8.GetBytes(newRecord);} }
 bool recordSaved=false;
 var names=new HashSet<string>(StringComparer.OrdinalIgnoreCase);progress("正在校验版本和程序文件…");
 foreach(Entry e in m.files){
@@ -67,7 +67,7 @@ string work=Child(app,"patch-stage-"+Guid.NewGuid().ToString("N"));Directory.Cre
  progress("正在自检，请稍候…");SelfTest(app);
  // The record is re-read and compared with the text read at the start, so an edit made by another
  // process in the meantime is not overwritten.
- if(recordPath!=null){if(File.ReadAllText(recordPath,Encoding.UTF8)!=recordText)throw new Exception("安装登记已被其他进程修改，请重新检查。");string restore=Child(work,"installed-record.new");File.WriteAllBytes(restore,recordBackupBytes);Set(restore,recordPath);recordSaved=true;}
+ if(recordPath!=null){if(File.ReadAllText(recordPath,Encoding.UTF8)!=recordText)throw new Exception("安装登记已被其他进程修改，请重新检查。");string newRecordFile=Child(work,"installed-record.new");File.WriteAllBytes(newRecordFile,newRecordBytes);Set(newRecordFile,recordPath);recordSaved=true;}
  // complete.json is written last, so its presence means a full backup exists, which rollback
  // requires. Rollback renames it instead of deleting it, keeping the backup while blocking a
  // second rollback.
